@@ -190,7 +190,7 @@ namespace FFVI_Explore.Config
 			// exit if writing no data
 			if (data == null) return false;
 
-			string configFilenamePath = Path.GetDirectoryName(new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath) + "\\" + path;
+			string configFilenamePath = Path.GetDirectoryName(new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath) + "/" + path;
 			FileStream fs = null;
 			XmlWriter writer = null;
 			try

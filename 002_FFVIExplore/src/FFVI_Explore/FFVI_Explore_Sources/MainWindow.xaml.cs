@@ -396,7 +396,7 @@ namespace FFVI_Explore
             if (IsNotRunningCommandLine)
             {
                 _config.IncludeArchiveNameInPath = IncludeArchiveNameInPath;
-                ConfigFile.WriteConfig(ConfigPath, _config);
+                ConfigFile.WriteConfig<FFVIConfigFormat>(ConfigPath, _config);
             }
         }
 
