@@ -100,6 +100,17 @@ namespace FFVI
                 
             }
 
+            // a ".gz" entry's data is stored gzipped: its file takes the extension that says so
+            foreach (var entry in pf.Entries)
+            {
+                if (entry.Name.ToLower().EndsWith(".gz") && !entry.Filename.ToLower().EndsWith(".gz"))
+                {
+                    File.Delete(entry.Filename + ".gz");
+                    File.Move(entry.Filename, entry.Filename + ".gz");
+                    entry.Filename += ".gz";
+                }
+            }
+
             ReportProgressIfPossible(pr, "", startPercent + percentRange);
             pf.IsDirty = false;
             return pf;
