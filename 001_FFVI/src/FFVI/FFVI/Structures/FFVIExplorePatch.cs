@@ -270,10 +270,11 @@ namespace FFVI
             }
 
             // Remove all entries to replace from the obb
+            // (an entry that the filename list doesn't name is known by its hash)
             foreach (var patchEntry in Entries)
             {
                 ArchiveEntryBase entryBase;
-                if (d.TryGetValue(patchEntry.Name, out entryBase))
+                if (d.TryGetValue(patchEntry.Name, out entryBase) || d.TryGetValue(patchEntry.Name.GetHash().ToString("X"), out entryBase))
                 {
                     obb.Entries.Remove(entryBase);
                 }
