@@ -1061,6 +1061,10 @@ namespace FFVI_Explore
             {
                 var allItems = selected.Cast<ArchiveEntryBase>().ToList();
                 var dirPath = OutputDirTextBox.Text;
+                if (IncludeArchiveNameInPath)
+                {
+                    dirPath = Path.Combine(dirPath, Path.GetFileNameWithoutExtension(OpenArchivePath));
+                }
 
                 ProgressDialog.Execute(this, (s, a) =>
                 {
@@ -1075,7 +1079,7 @@ namespace FFVI_Explore
                     }
                 },
                                "Please wait while the operation completes",
-                               "Extracting file {0} of {1}");
+                               "Extracting file {0} of {1}", reportProgress: true);
             }
         }
 
@@ -1100,6 +1104,10 @@ namespace FFVI_Explore
             {
                 var allItems = Archive.Entries;
                 var dirPath = OutputDirTextBox.Text;
+                if (IncludeArchiveNameInPath)
+                {
+                    dirPath = Path.Combine(dirPath, Path.GetFileNameWithoutExtension(OpenArchivePath));
+                }
 
                 ProgressDialog.Execute(this, (s, a) =>
                 {
@@ -1114,7 +1122,7 @@ namespace FFVI_Explore
                     }
                 },
                     "Please wait while the operation completes",
-                    "Extracting file {0} of {1}");
+                    "Extracting file {0} of {1}", reportProgress: true);
             }
         }
 
@@ -1190,7 +1198,7 @@ namespace FFVI_Explore
                 }));
             },
                                "Please wait while the operation completes",
-                               "Extracting file {0} of {1}");
+                               "Extracting file {0} of {1}", reportProgress: true);
         }
 
         #endregion
@@ -1519,7 +1527,7 @@ namespace FFVI_Explore
 
                 Dispatcher.Invoke(new Action<ArchiveBase, string>(PopulateControlsForLoadedArchive), obb, path);
             },
-                               "Loading OBB Archive", "{0}");
+                               "Loading OBB Archive", "{0}", reportProgress: true);
         }
 
         void TryLoadPatch(string file)
