@@ -93,10 +93,7 @@ namespace FFVI.Tests
 				obb.AddFile(added);
 				obb.Serialize(path);
 
-				var reopened = new Obb.Obb(path);
-				Assert.Equal(new[] { "keep.txt", "new.gz" }, reopened.Entries.Select(e => e.Name).OrderBy(n => n));
-				foreach (var entry in reopened.Entries)
-					entry.SaveTo(outDir);
+				Assert.Equal(new[] { "keep.txt", "new.gz" }, TestFiles.ExtractAll(path, outDir));
 			}
 
 			Assert.Equal("kept", File.ReadAllText(Path.Combine(outDir, "keep.txt")));

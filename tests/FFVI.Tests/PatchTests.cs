@@ -31,10 +31,7 @@ namespace FFVI.Tests
 				Assert.Empty(patch.ApplyPatchToObb(obb));
 				obb.Serialize(path);
 
-				var reopened = new Obb.Obb(path);
-				Assert.Equal(new[] { "plain.txt", "x.gz" }, reopened.Entries.Select(e => e.Name).OrderBy(n => n));
-				foreach (var entry in reopened.Entries)
-					entry.SaveTo(outDir);
+				Assert.Equal(new[] { "plain.txt", "x.gz" }, TestFiles.ExtractAll(path, outDir));
 			}
 
 			Assert.Equal("patched content", File.ReadAllText(Path.Combine(outDir, "x")));

@@ -61,12 +61,7 @@ namespace FFVI.Tests
 			Assert.Contains("applied", (string)applyPatch.Invoke(null, new object[] { path }));
 
 			using (TestFiles.NameList("a.txt", "b.gz", "c.txt"))
-			{
-				var patched = new Obb.Obb(path);
-				Assert.Equal(3, patched.Entries.Count);
-				foreach (var entry in patched.Entries)
-					entry.SaveTo(outDir);
-			}
+				Assert.Equal(new[] { "a.txt", "b.gz", "c.txt" }, TestFiles.ExtractAll(path, outDir));
 
 			Assert.Equal("no archive", File.ReadAllText(invalid));
 			Assert.Equal("new a", File.ReadAllText(Path.Combine(outDir, "a.txt")));

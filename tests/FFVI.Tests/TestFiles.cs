@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using ICSharpCode.SharpZipLib.GZip;
@@ -65,6 +66,17 @@ namespace FFVI.Tests
 				obb.AddFile(file);
 			obb.Serialize(path);
 			return path;
+		}
+
+		/// <summary>
+		/// Opens the archive, extracts every entry into outDir and returns the entries' names in order.
+		/// </summary>
+		public static string[] ExtractAll(string obbPath, string outDir)
+		{
+			var obb = new Obb.Obb(obbPath);
+			foreach (var entry in obb.Entries)
+				entry.SaveTo(outDir);
+			return obb.Entries.Select(e => e.Name).OrderBy(n => n).ToArray();
 		}
 
 		public static ArchiveEntryBase Entry(ArchiveBase archive, string name)
