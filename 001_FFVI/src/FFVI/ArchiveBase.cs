@@ -54,7 +54,7 @@ namespace FFVI
         {
             // create the folders
             compressed = Path.GetExtension(entry.Name).NullToEmpty().ToLower() == ".gz";
-            string cleanFilename = (compressed ? entry.Name.Replace(".gz", "") : entry.Name);
+            string cleanFilename = (compressed ? entry.Name.Substring(0, entry.Name.Length - 3) : entry.Name);
             cleanFilename = cleanFilename.TrimStart(new char[] { '\\', '/' });
             string filename = Path.Combine(directoryPath, cleanFilename);
             string baseFullPath = Path.GetFullPath(string.IsNullOrEmpty(directoryPath) ? "." : directoryPath)

@@ -14,15 +14,15 @@ namespace FFVI.Extensions
                 // read from source
                 int count = (int)Math.Min(nBytesLeft, (long)buffer.Length);
                 int nBytesRead = src.Read(buffer, 0, count);
-                if (nBytesRead != count)
+                if (nBytesRead == 0)
                 {
-                    // this is caused by the source stream not having enough data to fill up our buffer.
+                    // this is caused by the source stream ending before destLength bytes were read,
                     // which indicates corrupted data or we otherwise incorrectly calculated decompressed size...
                     nBytesLeft = 0;
                 }
                 else
                 {
-                    nBytesLeft -= count;
+                    nBytesLeft -= nBytesRead;
                 }
 
 

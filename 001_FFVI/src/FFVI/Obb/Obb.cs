@@ -280,7 +280,7 @@ namespace FFVI.Obb
                             {
                                 using (MemoryStream outBuffer = new MemoryStream())
                                 {
-                                    inStream.CopyStreamTo(outBuffer, buffer.Length);
+                                    inStream.CopyTo(outBuffer);
                                     buffer = outBuffer.ToArray();
                                 }
                             }
@@ -336,7 +336,7 @@ namespace FFVI.Obb
             {
                 using (BinaryWriter writer = new BinaryWriter(fileStream))
                 {
-                    builder.WriteBytes(writer, pr, 0.5f, 0.99f);
+                    builder.WriteBytes(writer, pr, startPercent + 0.5f * pRange, startPercent + 0.99f * pRange);
                 }
             }
 

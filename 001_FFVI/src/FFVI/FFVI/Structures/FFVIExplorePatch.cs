@@ -84,7 +84,7 @@ namespace FFVI
                         // each line is in the form: "FILEPATH YYY"
                         // where YYY is which index in the toc we are
                         foreach (var line in lines) {
-                            var parts = line.Split(' ');
+                            var parts = new[] { line.Substring(0, line.LastIndexOf(' ')), line.Substring(line.LastIndexOf(' ') + 1) };
                             pf.AddFile(parts[0], Path.Combine(tempPath, Path.GetFileName(parts[1])));
                         }
                     }
@@ -197,8 +197,8 @@ namespace FFVI
 
                 for (int i = 0; i < resultFiles.Count; ++i)
                 {
-                    float percentNow = startPercent + ((float)i / (float)Math.Max(resultFiles.Count, 1)) * percentRange * 0.59f;
-                    ReportProgressIfPossible(pr, string.Format("Compressing File Entry {0}", i), 0.4f + percentNow);
+                    float percentNow = startPercent + (0.4f + ((float)i / (float)Math.Max(resultFiles.Count, 1)) * 0.59f) * percentRange;
+                    ReportProgressIfPossible(pr, string.Format("Compressing File Entry {0}", i), percentNow);
 
                     var resultFile = resultFiles[i];
                     AddZipEntryForFile(resultFile, zipStream, tempBuffer);
