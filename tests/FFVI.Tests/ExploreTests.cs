@@ -83,5 +83,29 @@ namespace FFVI.Tests
 
 			Assert.Throws<InvalidDataException>(() => new BinaryReader(new MemoryStream(ogg)).ReadOggPages());
 		}
+
+		/// <summary>
+		/// A stream that, like a network or compressed stream, may hand back fewer bytes than asked for.
+		/// </summary>
+		class ShortReadStream : MemoryStream
+		{
+			public ShortReadStream(byte[] data) : base(data) { }
+
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				return base.Read(buffer, offset, System.Math.Min(count, 3));
+			}
+		}
+
+		[Fact]
+		public void CopyStreamTo_AfterShortReads_CopiesTheWholeLength()
+		{
+			byte[] data = Encoding.ASCII.GetBytes("some bytes to copy");
+			var dest = new MemoryStream();
+
+			new ShortReadStream(data).CopyStreamTo(dest, data.Length);
+
+			Assert.Equal(data, dest.ToArray());
+		}
 	}
 }

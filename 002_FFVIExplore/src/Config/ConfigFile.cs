@@ -42,7 +42,7 @@ namespace FFVI_Explore.Config
 				try
 				{
 					// open the file and an XML reader
-					fs = new FileStream(configFilenamePath, FileMode.Open);
+					fs = new FileStream(configFilenamePath, FileMode.Open, FileAccess.Read);
 					XmlReaderSettings xmlReaderSettings = new XmlReaderSettings() { IgnoreWhitespace = true };
 					reader = XmlReader.Create(fs, xmlReaderSettings);
 

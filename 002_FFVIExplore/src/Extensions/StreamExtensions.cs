@@ -24,10 +24,10 @@ namespace FFVI_Explore.Extensions
 			{
 				int amountToCopy = (int)Math.Min(totalCount, buffer.Length);
 				int amountRead = src.Read(buffer, 0, amountToCopy);
-				if (amountRead != amountToCopy)
+				if (amountRead == 0)
 					totalCount = 0;
 				else
-					totalCount -= amountToCopy;
+					totalCount -= amountRead;
 
 				dest.Write(buffer, 0, amountRead);
 			}

@@ -67,6 +67,7 @@ namespace FFVI_Explore.Controls
 			}
 			_worker.RunWorkerCompleted += (a, e) =>
 				{
+					if (e.Error != null) MessageBox.Show(this, e.Error.Message, "Error", MessageBoxButton.OK);
 					Close();
 					if (_completeCallback != null) _completeCallback();
 				};

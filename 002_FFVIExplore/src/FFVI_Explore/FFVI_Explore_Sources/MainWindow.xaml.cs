@@ -1417,7 +1417,8 @@ namespace FFVI_Explore
                 didChange = true;
             }
 
-            SelectedOutputPath = output;
+            if (!string.IsNullOrWhiteSpace(output))
+                SelectedOutputPath = output;
 
             return didChange;
         }
@@ -1452,11 +1453,15 @@ namespace FFVI_Explore
             if (result == MessageBoxResult.Yes)
             {
                 var dlg = new SaveFileDialog();
-                dlg.Filter = PatchOpenFilter;
+                dlg.Filter = PatchSaveFilter;
                 if (dlg.ShowDialog().Value)
                 {
                     Patch.Serialize(dlg.FileName);
                     Patch.IsDirty = false;
+                }
+                else
+                {
+                    return false;
                 }
             }
 
@@ -1532,7 +1537,7 @@ namespace FFVI_Explore
 
         void TryLoadPatch(string file)
         {
-            var extension = Path.GetExtension(file);
+            var extension = Path.GetExtension(file).ToLower();
             if (extension == ".fep")
             {
                 Patch = Patch.Deserialize(file, TempPatchOpenDir);
