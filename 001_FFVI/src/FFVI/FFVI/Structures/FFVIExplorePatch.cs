@@ -84,8 +84,8 @@ namespace FFVI
                         // each line is in the form: "FILEPATH YYY"
                         // where YYY is which index in the toc we are
                         foreach (var line in lines) {
-                            var parts = new[] { line.Substring(0, line.LastIndexOf(' ')), line.Substring(line.LastIndexOf(' ') + 1) };
-                            pf.AddFile(parts[0], Path.Combine(tempPath, Path.GetFileName(parts[1])));
+                            int space = line.LastIndexOf(' ');
+                            pf.AddFile(line.Substring(0, space), Path.Combine(tempPath, Path.GetFileName(line.Substring(space + 1))));
                         }
                     }
                     else
