@@ -263,10 +263,10 @@ namespace FFVI
             }
             
             // Build a dictionary for faster searching
-            Dictionary<string, ArchiveEntryBase> d = new Dictionary<string, ArchiveEntryBase>();
+            Dictionary<string, ArchiveEntryBase> entriesByName = new Dictionary<string, ArchiveEntryBase>();
             foreach (var entryBase in obb.Entries)
             {
-                d.Add(entryBase.Name, entryBase);
+                entriesByName.Add(entryBase.Name, entryBase);
             }
 
             // Remove all entries to replace from the obb
@@ -274,7 +274,7 @@ namespace FFVI
             foreach (var patchEntry in Entries)
             {
                 ArchiveEntryBase entryBase;
-                if (d.TryGetValue(patchEntry.Name, out entryBase) || d.TryGetValue(patchEntry.Name.GetHash().ToString("X"), out entryBase))
+                if (entriesByName.TryGetValue(patchEntry.Name, out entryBase) || entriesByName.TryGetValue(patchEntry.Name.GetHash().ToString("X"), out entryBase))
                 {
                     obb.Entries.Remove(entryBase);
                 }

@@ -54,7 +54,7 @@ namespace FFVI.Builders
 
 
 
-            List<EntryOffsets> EntryOffsets = new List<EntryOffsets>(_entries.Count);
+            List<EntryOffsets> entryOffsets = new List<EntryOffsets>(_entries.Count);
 
             // Write the stub entries (the "header for the header", if you will)
             for (int i = 0; i < _entries.Count; i++)
@@ -77,9 +77,9 @@ namespace FFVI.Builders
                     File = file,
                     Entry = entry,
                     HeaderOffset = (int)entryOffset,
-                    Index = EntryOffsets.Count
+                    Index = entryOffsets.Count
                 };
-                EntryOffsets.Add(offset);
+                entryOffsets.Add(offset);
 
             }
             pCurrent += ProgressPercent_Entries;
@@ -87,14 +87,14 @@ namespace FFVI.Builders
 
 
             // Write the index
-            EntryOffsets.Sort((EntryOffsets a, EntryOffsets b) => { return a.Entry.EntryHash.CompareTo(b.Entry.EntryHash); });
+            entryOffsets.Sort((EntryOffsets a, EntryOffsets b) => { return a.Entry.EntryHash.CompareTo(b.Entry.EntryHash); });
 
-            for (int iEntry = 0; iEntry < EntryOffsets.Count; iEntry++)
+            for (int iEntry = 0; iEntry < entryOffsets.Count; iEntry++)
             {
-                float startPercentForThisStep = startPercent + (pCurrent + ProgressPercent_Indices * iEntry / Math.Max(EntryOffsets.Count, 1)) * pRange;
+                float startPercentForThisStep = startPercent + (pCurrent + ProgressPercent_Indices * iEntry / Math.Max(entryOffsets.Count, 1)) * pRange;
                 ReportProgressIfPossible(pr, String.Format("Writing Index {0}", iEntry), startPercentForThisStep);
 
-                var entry = EntryOffsets[iEntry];
+                var entry = entryOffsets[iEntry];
                 writer.Write(entry.Entry.EntryHash);
                 writer.Write(entry.Index);
             }
@@ -102,16 +102,16 @@ namespace FFVI.Builders
 
 
             // Write data
-            for (int iEntry = 0; iEntry < EntryOffsets.Count; iEntry++)
+            for (int iEntry = 0; iEntry < entryOffsets.Count; iEntry++)
             {
-                float startPercentForThisStep = startPercent + (pCurrent + ProgressPercent_Data * iEntry / Math.Max(EntryOffsets.Count, 1)) * pRange;
+                float startPercentForThisStep = startPercent + (pCurrent + ProgressPercent_Data * iEntry / Math.Max(entryOffsets.Count, 1)) * pRange;
                 ReportProgressIfPossible(pr, String.Format("Writing Data {0}", iEntry), startPercentForThisStep);
 
-                var entry = EntryOffsets[iEntry];
+                var entry = entryOffsets[iEntry];
 
                 // number of padding bytes
-                long currentPos = (128 - (writer.BaseStream.Position % 128));
-                byte[] buffer = new byte[currentPos];
+                long paddingLength = (128 - (writer.BaseStream.Position % 128));
+                byte[] buffer = new byte[paddingLength];
 
                 // pad until next position can be evenly divisable by 128
                 writer.Write(buffer);

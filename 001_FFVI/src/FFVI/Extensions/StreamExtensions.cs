@@ -12,7 +12,7 @@ namespace FFVI.Extensions
             while (nBytesLeft > 0)
             {
                 // read from source
-                int count = (int)Math.Min(nBytesLeft, (long)buffer.Length);
+                int count = (int)Math.Min(nBytesLeft, buffer.Length);
                 int nBytesRead = src.Read(buffer, 0, count);
                 if (nBytesRead == 0)
                 {

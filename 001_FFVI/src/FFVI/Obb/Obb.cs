@@ -58,15 +58,15 @@ namespace FFVI.Obb
             ReportProgressIfPossible(pr, "Parsing Filename List", startPercent + (0.95f * pRange));
             var filenames = FilenameList.ReadFilenamesList();
             ReportProgressIfPossible(pr, "Updating Hashes with Filenames", startPercent + (0.97f * pRange));
-            uint guid;
+            uint hash;
             foreach (ObbEntry entry in Entries)
             {
-                if (uint.TryParse(entry.Name, out guid))
+                if (uint.TryParse(entry.Name, out hash))
                 {
-                    if (filenames.ContainsKey(guid))
-                        entry.Name = filenames[guid];
+                    if (filenames.ContainsKey(hash))
+                        entry.Name = filenames[hash];
                     else
-                        entry.Name = guid.ToString("X");
+                        entry.Name = hash.ToString("X");
                 }
             }
 
@@ -111,7 +111,7 @@ namespace FFVI.Obb
             for (int i = 0; i < entryCount; i++)
             {
                 ObbFileEntryHeader header = headers[i];
-                entries.Add(new ObbEntry(this, _path, header.GUID.ToString(), header.Offset, header.Size));
+                entries.Add(new ObbEntry(this, _path, header.Hash.ToString(), header.Offset, header.Size));
             }
 
             Entries = new ObservableCollection<ArchiveEntryBase>(entries);
@@ -135,7 +135,7 @@ namespace FFVI.Obb
                 using (var file = new FileStream(entry.SourceFilePath, FileMode.Open, FileAccess.Read))
                 {
                     file.Position = entry.Offset;
-                    file.CopyStreamTo(compBuffer, (long)entry.UncompressedSize);
+                    file.CopyStreamTo(compBuffer, entry.UncompressedSize);
                 }
             }
 
@@ -145,7 +145,7 @@ namespace FFVI.Obb
             if (decrypt)
             {
                 int lastDword = 6340043;
-                long numTransfers = (long)entry.UncompressedSize / 4;
+                long numTransfers = entry.UncompressedSize / 4;
                 for (int i = 0; i < numTransfers; i++)
                 {
                     lastDword = lastDword * 19910410 + 12211111;
@@ -159,9 +159,9 @@ namespace FFVI.Obb
                 }
 
                 // handle the leftover bytes, which will amount to lengths that are not evenly divisible by 4.
-                if (numTransfers * 4 != (long)entry.UncompressedSize)
+                if (numTransfers * 4 != entry.UncompressedSize)
                 {
-                    for (long i = numTransfers * 4; i < (long)entry.UncompressedSize; i++)
+                    for (long i = numTransfers * 4; i < entry.UncompressedSize; i++)
                     {
                         lastDword = lastDword * 19910410 + 12211111;
                         int u = lastDword >> 24;
@@ -193,7 +193,7 @@ namespace FFVI.Obb
                     else
                     {
                         streamToCopyFrom = outBuffer;
-                        bytesToCopy = (long)entry.UncompressedSize;
+                        bytesToCopy = entry.UncompressedSize;
                     }
 
                     using (fileStream)
@@ -239,10 +239,10 @@ namespace FFVI.Obb
                     hash = entry.Name.GetHash();
                 // track down the decompressed contents
 
-                string outFilename2 = SaveEntry(entry, tempDir, false, false);
+                string savedFilename = SaveEntry(entry, tempDir, false, false);
 
-                if (!String.IsNullOrEmpty(outFilename2))
-                    builder.Add(hash, outFilename2);
+                if (!String.IsNullOrEmpty(savedFilename))
+                    builder.Add(hash, savedFilename);
 
                 else
                 {
@@ -255,7 +255,7 @@ namespace FFVI.Obb
                         using (var file = new FileStream(entry.SourceFilePath, FileMode.Open, FileAccess.Read))
                         {
                             file.Position = entry.Offset;
-                            file.CopyStreamTo(compBuffer, (long)entry.UncompressedSize);
+                            file.CopyStreamTo(compBuffer, entry.UncompressedSize);
                         }
 
 

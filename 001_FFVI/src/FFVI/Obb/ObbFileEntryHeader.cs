@@ -7,16 +7,16 @@ namespace FFVI.Obb
     {
         public UInt32 Offset;
         public UInt32 Size;
-        public UInt32 GUID;
+        public UInt32 Hash;
 
         public static ObbFileEntryHeader Deserialize(BinaryReader reader)
         {
             var offset = reader.ReadUInt32();
             var size = reader.ReadUInt32();
-            UInt32 one = reader.ReadUInt32();
-            UInt32 guid = reader.ReadUInt32();
+            reader.ReadUInt32();
+            UInt32 hash = reader.ReadUInt32();
 
-            return new ObbFileEntryHeader() { Size = size, Offset = offset, GUID = guid };
+            return new ObbFileEntryHeader() { Size = size, Offset = offset, Hash = hash };
         }
     }
 }
