@@ -74,7 +74,7 @@ namespace FFVI_Explore
             typeof(MainWindow),
             new UIPropertyMetadata(false));
 
-        public static readonly DependencyProperty IsRunningCommandLineProperty = DependencyProperty.Register("IsNotRunningCommandLine",
+        public static readonly DependencyProperty IsNotRunningCommandLineProperty = DependencyProperty.Register("IsNotRunningCommandLine",
             typeof(bool),
             typeof(MainWindow),
             new PropertyMetadata(false));
@@ -139,8 +139,8 @@ namespace FFVI_Explore
 
         public bool IsNotRunningCommandLine
         {
-            get { return (bool)GetValue(IsRunningCommandLineProperty); }
-            set { SetValue(IsRunningCommandLineProperty, value); }
+            get { return (bool)GetValue(IsNotRunningCommandLineProperty); }
+            set { SetValue(IsNotRunningCommandLineProperty, value); }
         }
 
         #endregion
@@ -322,10 +322,9 @@ namespace FFVI_Explore
 
                         for (var i = 0; i < archive.Entries.Count; i++)
                         {
-                            int tentativePCCA = (int)((float)(i + 1) / (float)archive.Entries.Count * progressPerAction);
-                            percentCompletedCurrentAction = tentativePCCA;
+                            percentCompletedCurrentAction = (int)((float)(i + 1) / (float)archive.Entries.Count * progressPerAction);
 
-                            bw.ReportProgress(tentativePCCA, 
+                            bw.ReportProgress(percentCompletedCurrentAction, 
                                 string.Format("Extracting file {0} of {1}", i + 1, archive.Entries.Count));
 
                             archive.Entries[i].SaveTo(extractedPath, false);
@@ -494,17 +493,17 @@ namespace FFVI_Explore
                 {
                     string obbPath = null;
 
-                    var file2 = file;
+                    var directory = file;
                     do
                     {
-                        file2 = Path.GetDirectoryName(file2);
-                        if (Path.GetFileName(file2) == "obb")
+                        directory = Path.GetDirectoryName(directory);
+                        if (Path.GetFileName(directory) == "obb")
                         {
-                            obbPath = file2;
+                            obbPath = directory;
                             break;
                         }
                     }
-                    while (!string.IsNullOrEmpty(file2));
+                    while (!string.IsNullOrEmpty(directory));
 
                     if (string.IsNullOrEmpty(obbPath))
                     {
@@ -729,16 +728,16 @@ namespace FFVI_Explore
                         var audioContentOffset = headerSize + chunk1size + chunk2size;
 
                         fs.Seek(12, SeekOrigin.Begin);
-                        var channels = reader.ReadByte();
-                        var unkBoolHeaderless = false;
+                        var audioFormat = reader.ReadByte();
+                        var isHeaderless = false;
 
                         var destExt = ".wav";
 
-                        switch (channels)
+                        switch (audioFormat)
                         {
                             case 2:
                                 destExt = ".vox";
-                                unkBoolHeaderless = true;
+                                isHeaderless = true;
                                 break;
                             case 5:
                                 destExt = ".ogg";
@@ -752,26 +751,26 @@ namespace FFVI_Explore
                             fs.CopyStreamTo(outFile, fs.Length - audioContentOffset);
                         }
 
-                        if (unkBoolHeaderless)
+                        if (isHeaderless)
                         {
                             // create a txt log with original audio header info
-                            using (var ouFstream = File.Create(Path.ChangeExtension(file, ".txt")))
+                            using (var logFileStream = File.Create(Path.ChangeExtension(file, ".txt")))
                             {
-                                using (var writer = new StreamWriter(ouFstream))
+                                using (var writer = new StreamWriter(logFileStream))
                                 {
                                     fs.Seek(13, SeekOrigin.Begin);
-                                    var oChannels = reader.ReadByte();
-                                    var offSampleRate = reader.ReadUInt16();
+                                    var channels = reader.ReadByte();
+                                    var sampleRate = reader.ReadUInt16();
 
                                     writer.Write("The contents of {0} are \"headerless\", which means it doesn't contain important info required to properly preview the audio, such as sample rate and channel count.\r\nHere is the appropriate information as provided by the original .AKB file: \r\n\r\nChannels: {2}\r\nSample Rate: {1}",
                                         Path.GetFileName(outFilename),
-                                        offSampleRate,
-                                        oChannels);
+                                        sampleRate,
+                                        channels);
                                 }
                             }
                         }
 
-                        if (channels != 5)
+                        if (audioFormat != 5)
                         {
                             MessageBox.Show(this, "This output type isn't fully supported in this version of FFVI_Explore, so it will be unable to repackage this file.", "Unsuppported Content", MessageBoxButton.OK);
                         }
@@ -800,7 +799,7 @@ namespace FFVI_Explore
 
                         fs.Seek(0, SeekOrigin.Begin);
 
-                        var channels = (byte)5;
+                        var audioFormat = (byte)5;
 
                         using (var outFs = File.Create(Path.ChangeExtension(file, ".akb")))
                         {
@@ -816,7 +815,7 @@ namespace FFVI_Explore
                                 var pos = outFs.Position;
                                 writer.Write(0); // placeholder for data length to be written later
 
-                                writer.Write((byte)5);
+                                writer.Write(audioFormat);
                                 writer.Write((byte)2);
 
                                 var sampleRate = (ushort)44100;
@@ -827,7 +826,7 @@ namespace FFVI_Explore
                                 writer.Write(loopBegin);
                                 writer.Write(loopEnd);
 
-                                writer.Write(channels == 5 ? 12 : 16);
+                                writer.Write(audioFormat == 5 ? 12 : 16);
 
                                 writer.Write(1f);
 
@@ -868,7 +867,7 @@ namespace FFVI_Explore
                                 writer.Write(0);
                                 writer.Write(0);
 
-                                if (channels != 5)
+                                if (audioFormat != 5)
                                 {
                                     writer.Write(0);
                                 }
@@ -1335,11 +1334,11 @@ namespace FFVI_Explore
         {
             var entryName = e.Parameter as string;
             PatchEntry entry = null;
-            foreach (var e2 in Patch.Entries)
+            foreach (var patchEntry in Patch.Entries)
             {
-                if (e2.Name == entryName)
+                if (patchEntry.Name == entryName)
                 {
-                    entry = e2;
+                    entry = patchEntry;
                 }
             }
 
@@ -1427,11 +1426,11 @@ namespace FFVI_Explore
         {
             var folder = string.Empty;
 
-            var diag = new VistaFolderBrowserDialog { Description = message };
-            var result = diag.ShowDialog();
+            var dialog = new VistaFolderBrowserDialog { Description = message };
+            var result = dialog.ShowDialog();
             if (result.HasValue && result.Value)
             {
-                folder = diag.SelectedPath;
+                folder = dialog.SelectedPath;
             }
 
             return folder;

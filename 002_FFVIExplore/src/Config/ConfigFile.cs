@@ -150,17 +150,17 @@ namespace FFVI_Explore.Config
 							if (reader.NodeType == XmlNodeType.Element && reader.Name == ParamElementName)
 							{
 								// list item read
-								string filenameType = reader.GetAttribute(TypeAttributeName);
-								string filenameValue = reader.GetAttribute(ValueAttributeName);
-								if (!String.IsNullOrWhiteSpace(filenameType) && !String.IsNullOrWhiteSpace(filenameValue))
+								string itemType = reader.GetAttribute(TypeAttributeName);
+								string itemValue = reader.GetAttribute(ValueAttributeName);
+								if (!String.IsNullOrWhiteSpace(itemType) && !String.IsNullOrWhiteSpace(itemValue))
 								{
 									// get the actual element type from the string
-									Type elementType = Type.GetType(filenameType);
+									Type elementType = Type.GetType(itemType);
 									if (elementType == null) return;
 
 									// convert the right value
 									var elementConverter = TypeDescriptor.GetConverter(elementType);
-									object elementItem = Convert.ChangeType(elementConverter.ConvertFromString(filenameValue), elementType);
+									object elementItem = Convert.ChangeType(elementConverter.ConvertFromString(itemValue), elementType);
 									addMethod.Invoke(list, new object[] { elementItem });
 								}
 							}

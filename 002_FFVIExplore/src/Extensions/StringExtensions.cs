@@ -66,9 +66,9 @@ namespace FFVI_Explore.Extensions
 				int fromRight = (c >> right) & 0xFF;
 				int fromLeft = (c << shift);
 
-				int mask = fromRight | fromLeft;
+				int rotated = fromRight | fromLeft;
 
-				hash += mask;
+				hash += rotated;
 			}
 
 			return (uint)hash;
